@@ -264,6 +264,9 @@ public sealed class PlayerPhysics : MonoBehaviour
     // Gravity and the slime's own velocity move it through the air.
     public void UpdateSim(Fix simDeltaTime)
     {
+        // A slime whose ground is gone falls.
+        if (isGrounded && attachedGround == null)
+            UnGround(false, false);
         if (isGrounded)
         {
             Move(Vec2.zero, simDeltaTime, true);
