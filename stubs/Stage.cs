@@ -37,11 +37,6 @@ public static class Stage
         revive.SetActive(false);
         slime.GetPlayerCollision().reviveEffectPrefab = revive.AddComponent<ReviveEffect>();
         revive.GetComponent<ReviveEffect>().emptyPlayerPrefab = Slime("EmptyPlayer", material);
-        var death = new GameObject("DeathEffect");
-        death.AddComponent<FixTransform>();
-        death.AddComponent<SpriteRenderer>();
-        death.SetActive(false);
-        slime.GetPlayerCollision().deathEffect = death;
         slime.gameObject.SetActive(true);
         slime.attachToGround(ground);
         return slime;
@@ -57,7 +52,8 @@ public static class Stage
         GameSessionHandler.GameIsPaused = false;
     }
 
-    // The prefab's slime: body, physics, collision, collider, sprite and animator, kept inactive.
+    // The prefab's slime: body, physics, collision with its death effect, collider, sprite and
+    // animator, kept inactive.
     private static SlimeController Slime(string name, Material material)
     {
         var obj = new GameObject(name);
@@ -66,7 +62,11 @@ public static class Stage
         body.fixtrans = obj.AddComponent<FixTransform>();
         var physics = obj.AddComponent<PlayerPhysics>();
         physics.body = body;
-        obj.AddComponent<PlayerCollision>();
+        var death = new GameObject("DeathEffect");
+        death.SetActive(false);
+        death.AddComponent<FixTransform>();
+        death.AddComponent<SpriteRenderer>();
+        obj.AddComponent<PlayerCollision>().deathEffect = death;
         obj.AddComponent<PhysicsCircle>();
         obj.AddComponent<SpriteRenderer>().sharedMaterial = material;
         obj.AddComponent<SpriteAnimator>();

@@ -75,7 +75,7 @@ namespace UnityEngine
         public bool activeInHierarchy => activeSelf;
         public Transform transform => GetComponent<Transform>();
 
-        public GameObject(string name = "GameObject")
+        public GameObject(string name)
         {
             this.name = name;
             AddComponent<Transform>();
