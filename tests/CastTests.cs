@@ -1,6 +1,4 @@
-using System.Linq;
 using BoplFixedMath;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
