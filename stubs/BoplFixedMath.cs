@@ -4,7 +4,7 @@ using System;
 
 namespace BoplFixedMath
 {
-    public struct Fix : IEquatable<Fix>
+    public struct Fix
     {
         private readonly double value;
 
@@ -34,14 +34,13 @@ namespace BoplFixedMath
         public static Fix Min(Fix a, Fix b) => a < b ? a : b;
         public static Fix Sqrt(Fix a) => new Fix(Math.Sqrt(a.value));
 
-        public bool Equals(Fix other) => value == other.value;
-        public override bool Equals(object other) => other is Fix fix && Equals(fix);
+        public override bool Equals(object other) => other is Fix fix && this == fix;
         public override int GetHashCode() => value.GetHashCode();
         public override string ToString() => value.ToString("0.###");
     }
 }
 
-public struct Vec2 : IEquatable<Vec2>
+public struct Vec2
 {
     public BoplFixedMath.Fix x, y;
 
@@ -71,7 +70,6 @@ public struct Vec2 : IEquatable<Vec2>
         return new Vec2((BoplFixedMath.Fix)(Math.Cos(turn) * length), (BoplFixedMath.Fix)(Math.Sin(turn) * length));
     }
 
-    public bool Equals(Vec2 other) => this == other;
     public override bool Equals(object other) => other is Vec2 vec && this == vec;
     public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() * 31;
     public override string ToString() => $"({x}, {y})";
