@@ -285,7 +285,7 @@ namespace InvisibilityDecoy
             }
             fadeLifetime += step;
             // The fade lasts one unit of local time, after which the decoy is removed.
-            if (fadeLifetime >= (BoplFixedMath.Fix)1f)
+            if (fadeLifetime >= BoplFixedMath.Fix.One)
                 Remove(false, true);
         }
 

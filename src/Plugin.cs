@@ -147,7 +147,7 @@ namespace InvisibilityDecoy
             if (!_initialCasts.Contains(player.Id)) return;
             // After one second of invisibility the native fade takes over again; for example, at
             // 0.4 seconds a sprite at alpha 0.3 is still forced to 0.
-            if (player.timeSpentInvisible >= (BoplFixedMath.Fix)1f)
+            if (player.timeSpentInvisible >= BoplFixedMath.Fix.One)
             {
                 _initialCasts.Remove(player.Id);
                 return;
