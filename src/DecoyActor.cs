@@ -221,8 +221,7 @@ namespace InvisibilityDecoy
             // UpdateFade may have removed the decoy, so the body must not be touched after that.
             if (Removed)
                 return;
-            bool wasGrounded = Physics.IsGrounded();
-            if (wasGrounded)
+            if (Physics.IsGrounded())
             {
                 StickyRoundedRectangle ground = Physics.getAttachedGround();
                 // Lost or inactive ground drops the decoy off it instead of sticking to nothing.

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Reflection;
 using BepInEx;
@@ -109,7 +108,7 @@ namespace InvisibilityDecoy
     [HarmonyPatch]
     internal static class FrozenDecoyBodyPatch
     {
-        private static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+        private static IEnumerable<MethodBase> TargetMethods()
         {
             yield return AccessTools.Method(typeof(PlayerBody), "UpdateSim");
             yield return AccessTools.Method(typeof(PlayerBody), "LateUpdateSim");
