@@ -190,12 +190,12 @@ namespace InvisibilityDecoy
     internal static class DecoyRegistry
     {
         /// <summary>
-        /// Pairs a decoy Player with its body. Body stays null until Attach and again after Forget.
+        /// Pairs a decoy Player with its actor. Actor stays null until Attach and again after Forget.
         /// </summary>
         private sealed class Entry
         {
             internal Player State;
-            internal DecoyActor Body;
+            internal DecoyActor Actor;
         }
 
         private static readonly Dictionary<int, Entry> entries = new Dictionary<int, Entry>();
@@ -216,7 +216,7 @@ namespace InvisibilityDecoy
         internal static DecoyActor Find(int id)
         {
             Entry entry;
-            return entries.TryGetValue(id, out entry) ? entry.Body : null;
+            return entries.TryGetValue(id, out entry) ? entry.Actor : null;
         }
 
         internal static Player Allocate(int team, BoplFixedMath.Fix scale, Material material, Vec2 position)
@@ -244,7 +244,7 @@ namespace InvisibilityDecoy
 
         internal static void Attach(DecoyActor actor)
         {
-            entries[actor.State.Id].Body = actor;
+            entries[actor.State.Id].Actor = actor;
             active.Add(actor);
         }
 
@@ -257,7 +257,7 @@ namespace InvisibilityDecoy
             if (actor.State != null && entries.TryGetValue(actor.State.Id, out entry) && entry.State == actor.State)
             {
                 actor.State.playersAndClonesStillAlive = 0;
-                entry.Body = null;
+                entry.Actor = null;
             }
         }
 
